@@ -70,7 +70,7 @@ public class TrabajosTests
     {
         string id = Solicitar("Prueba Instalacion");
         Assert.Equal("https://localhost:8443/genera/instalado",
-            Ejecutar("Id=" + id, "search --sync --name completa", "key Tab Return"));
+            Ejecutar("Id=" + id, "search --sync --name completa", "sleep 1 key Tab Return"));
         Assert.True(Instalado("Prueba Instalacion").HasPrivateKey);
     }
 
@@ -90,7 +90,7 @@ public class TrabajosTests
         string pfx = Path.Combine(AppData, "Firma_Digital.pfx");
         File.Delete(pfx);
         Ejecutar("Id=" + Solicitar("Prueba Respaldo"),
-            "search --sync --name completa", "key Return",
+            "search --sync --name completa", "sleep 1 key Return",
             "search --sync --name \"Crear contrase\"", "sleep 1 type --delay 50 clave1", "key Tab", "type --delay 50 clave1", "key Return",
             "search --sync --name Save", "sleep 1 key Return");
         var respaldo = new X509Certificate2(pfx, "clave1");
