@@ -47,17 +47,15 @@ app.MapPost(serviceUrl.AbsolutePath, async (HttpRequest http) =>
         .Descendants().First(e => e.Name.LocalName == "Body").Elements().First();
     string Campo(string nombre) => cuerpo.Elements().FirstOrDefault(e => e.Name.LocalName == nombre)?.Value;
 
-    if (operacion == "estadoSolicitud")
-    {
-        if (Campo("Usuario") != Ajuste("DefaultUser") || Campo("Password") != Ajuste("DefaultPassword"))
-            return Respuesta(operacion, ("error", "true"), ("errorDescripcion", "Usuario o contraseña incorrectos."));
+    // estadoSolicitud nombra sus credenciales con mayúscula; las solicitudes, con minúscula
+    bool estado = operacion == "estadoSolicitud";
+    if (Campo(estado ? "Usuario" : "usuario") != Ajuste("DefaultUser") || Campo(estado ? "Password" : "password") != Ajuste("DefaultPassword"))
+        return Respuesta(operacion, ("error", "true"), ("errorDescripcion", "Usuario o contraseña incorrectos."));
+    if (estado)
         return emitidos.TryGetValue(Campo("Id") ?? "", out var cert)
             ? Respuesta(operacion, ("error", "false"), ("estado", "Emitido"), ("certificado", cert))
             : Respuesta(operacion, ("error", "true"), ("errorDescripcion", $"No existe la solicitud {Campo("Id")}."));
-    }
 
-    if (Campo("usuario") != Ajuste("DefaultUser") || Campo("password") != Ajuste("DefaultPassword"))
-        return Respuesta(operacion, ("error", "true"), ("errorDescripcion", "Usuario o contraseña incorrectos."));
     CertificateRequest solicitud;
     try
     {
