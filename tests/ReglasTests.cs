@@ -15,6 +15,10 @@ public class ReglasTests
     internal static readonly Config Config = JsonSerializer.Deserialize<Config>(
         File.ReadAllText(AppPathManager.DefaultConfigPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
+    // Carpeta donde el sustituto de CertEnroll guarda las claves pendientes
+    internal static readonly string Pendientes = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CertEnroll", "Pending");
+
     internal static JsonElement Campo(string nombre) =>
         Config.CertificateTypes.GetProperty("EMPRESA").GetProperty("fields").GetProperty(nombre);
 
@@ -84,7 +88,7 @@ public class ReglasTests
         Environment.SetEnvironmentVariable("GENERA_LECTORES", lectores);
         var csr = Verificada(KeyGenerator.GenerateCsr("CN=Ana", 1024, true, Config.HardwareProviders, token));
         // La clave queda pendiente con el proveedor que se eligió
-        string pendiente = Directory.GetFiles(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CertEnroll", "Pending"))
+        string pendiente = Directory.GetFiles(Pendientes)
             .Select(File.ReadAllText).Single(x => x.Contains(Convert.ToBase64String(((RsaKeyParameters)csr.GetPublicKey()).Modulus.ToByteArrayUnsigned())));
         Assert.Contains($"Provider=\"{csp}\"", pendiente);
     }

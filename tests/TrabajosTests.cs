@@ -80,7 +80,7 @@ public class TrabajosTests
         Assert.StartsWith("https://localhost:8443/genera/error?error=", Ejecutar("Id=999999"));
 
         string id = Solicitar("Prueba Sin Clave");
-        Directory.Delete(Path.Combine(AppData, "CertEnroll", "Pending"), true);
+        Directory.Delete(ReglasTests.Pendientes, true);
         Assert.Contains(Uri.EscapeDataString("No se encontró la clave privada local"), Ejecutar("Id=" + id));
     }
 
