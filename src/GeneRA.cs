@@ -17,6 +17,8 @@ static void Main(string[] args)
 
     // 1. Mostramos la interfaz de carga de inmediato
     ProgressForm progress = new ProgressForm("Iniciando proceso...");
+    // Creamos la ventana ya, para que BeginInvoke sirva aunque el Task falle antes de Application.Run
+    _ = progress.Handle;
 
     // 2. Ejecutamos toda la lógica de red y archivos en un Task (Segundo plano)
     Task.Run(async () => {

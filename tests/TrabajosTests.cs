@@ -24,7 +24,7 @@ public class TrabajosTests
             var salida = p.StandardOutput.ReadToEndAsync();
             foreach (string pasos in xdotool)
                 Process.Start("timeout", "30 xdotool " + pasos).WaitForExit();
-            if (!p.WaitForExit(60000)) p.Kill();
+            if (!p.WaitForExit(60000)) { p.Kill(); return "colgado"; }
             return salida.Result.Trim();
         }
     }
@@ -105,7 +105,7 @@ public class TrabajosTests
         AppPathManager.InitializeStorage();
         string local = File.ReadAllText(AppPathManager.ConfigPath);
         Assert.Equal(File.ReadAllText(AppPathManager.DefaultConfigPath), local);
-        string servida = Path.Combine(AppData, "servida.json");
+        string servida = Path.Combine(AppData, "servida.json"), apartada = AppPathManager.DefaultConfigPath + ".apartada";
         try
         {
             File.WriteAllText(servida, local.Replace("\"Version\": 1", "\"Version\": 0"));
@@ -115,9 +115,15 @@ public class TrabajosTests
             File.WriteAllText(servida, local.Replace("\"Version\": 1", "\"Version\": 2"));
             Assert.Equal(2, (await new ConfigService().LoadAndUpgrade()).Version);
             Assert.Equal(File.ReadAllText(servida), File.ReadAllText(AppPathManager.ConfigPath));
+
+            // Sin ninguna configuración: la caja de error crítico, y el programa termina al cerrarla
+            File.Delete(AppPathManager.ConfigPath);
+            File.Move(AppPathManager.DefaultConfigPath, apartada);
+            Assert.Equal("", Ejecutar("Id=1", "search --sync --name Atenci", "sleep 1 key Return"));
         }
         finally
         {
+            if (File.Exists(apartada)) File.Move(apartada, AppPathManager.DefaultConfigPath);
             File.Delete(servida);
             File.Copy(AppPathManager.DefaultConfigPath, AppPathManager.ConfigPath, true);
         }
