@@ -38,17 +38,17 @@ public static class CertificateInstaller
             doc.LoadXml(responseBody);
             
             // Buscamos el nodo de respuesta (ignorando namespaces para mayor compatibilidad)
-            var nodes = doc.SelectSingleNode("//*[local-name()='estadoSolicitudReturn']");
-            if (nodes == null) throw new Exception("No se recibió respuesta del servidor del correo.");
+            var returnNode = doc.SelectSingleNode("//*[local-name()='estadoSolicitudReturn']");
+            if (returnNode == null) throw new Exception("No se recibió respuesta del servidor del correo.");
 
             // 2. Extraer datos de la respuesta
-            string estado = nodes.SelectSingleNode("*[local-name()='estado']")?.InnerText;
-            string certContent = nodes.SelectSingleNode("*[local-name()='certificado']")?.InnerText;
-            bool sysError = nodes.SelectSingleNode("*[local-name()='error']")?.InnerText?.Equals("true", StringComparison.OrdinalIgnoreCase) ?? false;
+            string estado = returnNode.SelectSingleNode("*[local-name()='estado']")?.InnerText;
+            string certContent = returnNode.SelectSingleNode("*[local-name()='certificado']")?.InnerText;
+            bool sysError = returnNode.SelectSingleNode("*[local-name()='error']")?.InnerText?.Equals("true", StringComparison.OrdinalIgnoreCase) ?? false;
 
             if (sysError)
             {
-                string desc = nodes.SelectSingleNode("*[local-name()='errorDescripcion']")?.InnerText;
+                string desc = returnNode.SelectSingleNode("*[local-name()='errorDescripcion']")?.InnerText;
                 RedirectToError(errorUrl, desc);
                 return;
             }
