@@ -166,7 +166,7 @@ public static class KeyGenerator
         CX500DistinguishedName n = new CX500DistinguishedName();
         n.Encode(dn, X500NameFlags.XCN_CERT_NAME_STR_NONE);
         req.Subject = n;
-        var enroll = (IX509Enrollment2)new CX509Enrollment();
+        var enroll = new CX509Enrollment();
         enroll.InitializeFromRequest(req);
         return enroll.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64);
     }

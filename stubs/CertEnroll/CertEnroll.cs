@@ -69,14 +69,8 @@ namespace CERTENROLLLib
             => PrivateKey = privateKey;
     }
 
-    public interface IX509Enrollment2
-    {
-        void InitializeFromRequest(CX509CertificateRequestPkcs10 request);
-        string CreateRequest(EncodingType encoding);
-    }
-
     [Guid("884E2046-217D-11DA-B2A4-000E7BBB2B09")]
-    public class CX509Enrollment : IX509Enrollment2
+    public class CX509Enrollment
     {
         private CX509CertificateRequestPkcs10 request;
 
